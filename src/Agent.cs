@@ -17,4 +17,4 @@ internal sealed record AgentProfile(
 /// </summary>
 internal sealed record LocalRuntime(
     string Executable,
-    string ModelsDirectory);
+    string? ModelsDirectory);

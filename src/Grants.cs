@@ -1,6 +1,11 @@
 namespace MiviVel;
 
 /// <summary>
+/// What a request needs. The members follow Access's order; Active is an alias of Desktop.
+/// </summary>
+internal enum Scope { Basics, Desktop, Screen, Camera, Clipboard, Power, Agent, Active = Desktop }
+
+/// <summary>
 /// What a paired phone is allowed to do. Everything is off unless it is turned on.
 /// </summary>
 internal sealed record Access(

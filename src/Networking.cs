@@ -175,7 +175,7 @@ internal sealed record LinkNetwork(
         (parts[0] == 172 && parts[1] is >= 16 and <= 31) ||
         (parts[0] == 192 && parts[1] == 168);
 
-    public static async Task<bool> ConfigureFirewallAsync(LinkNetwork network, bool remove)
+    public static async Task<bool> ConfigureFirewallAsync(LinkNetwork network, bool remove = false)
     {
         if (network.Id == Loopback.Id)
         {
