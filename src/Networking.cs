@@ -270,4 +270,4 @@ internal sealed record NetworkDiagnostics(
 
 internal sealed record ConnectionDiagnostics(
     string Pc, string Version, DateTimeOffset At, long AppUptimeSeconds, long PcUptimeSeconds,
-    bool Paused, int Phones, NetworkDiagnostics Network, Access Access, object? Agent);
+    bool Paused, int Phones, NetworkDiagnostics? Network, Access Access, object? Agent);
