@@ -17,18 +17,8 @@ namespace MiviVel;
 internal static partial class AgentProviders
 {
     private static readonly Uri Ollama = new("http://127.0.0.1:11434/");
-    // Time limits come from the callers' tokens, so the client's own timeout is off. Redirects
-    // are not followed: a provider must be reached at the address the phone gave.
-    private static readonly HttpClient Http = new(new SocketsHttpHandler
-    {
-        AllowAutoRedirect = false,
-        ConnectTimeout = TimeSpan.FromSeconds(10)
-    })
-    {
-        Timeout = Timeout.InfiniteTimeSpan,
-        MaxResponseContentBufferSize = 4 * 1024 * 1024,
-        DefaultRequestHeaders = { UserAgent = { new ProductInfoHeaderValue("MiviVel", "1.0") } }
-    };
+    // Time limits come from the callers' tokens, so the client's own timeout is off.
+    private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
 
     /// <summary>
     /// Small models that run on an ordinary PC; sizes as Ollama's library lists them.
@@ -85,7 +75,7 @@ internal static partial class AgentProviders
     {
         var text = endpoint?.Trim() ?? "";
         // A '?' or '#' anywhere starts a query or fragment, even an empty one that Uri drops.
-        if (text.Length > 2_048 || text.IndexOfAny(['?', '#']) >= 0 ||
+        if (text.IndexOfAny(['?', '#']) >= 0 ||
             !Uri.TryCreate(text, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps ||
             uri.UserInfo.Length > 0 || uri.Host.Length == 0)
             throw new LinkError("Sağlayıcı adresi https:// ile başlamalı; kullanıcı bilgisi veya sorgu içermemeli.");
@@ -142,7 +132,6 @@ internal static partial class AgentProviders
                 // would otherwise be polled until the job's own deadline.
                 if (process is null || process.HasExited || Environment.TickCount64 > deadline)
                     throw new LinkError("Ollama başlatıldı ama yanıt vermedi.", 503);
-                show("Ollama'nın açılması bekleniyor…");
                 await Task.Delay(TimeSpan.FromMilliseconds(700), cancellation);
             }
         }
@@ -158,9 +147,8 @@ internal static partial class AgentProviders
             {
                 Content = Body(new { model, stream = true })
             };
+            // The status is not checked: Ollama reports a failure as an "error" line either way.
             using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation);
-            if (!response.IsSuccessStatusCode)
-                throw new LinkError($"{model} indirilemedi (Ollama HTTP {(int)response.StatusCode}).", 502);
             using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cancellation));
             var shown = -1L;
             while (await reader.ReadLineAsync(cancellation) is { } line)

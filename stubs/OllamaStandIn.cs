@@ -15,16 +15,11 @@ using Microsoft.Extensions.Logging;
 
 namespace MiviVel.Tests;
 
-internal sealed partial class OllamaStandIn : IAsyncDisposable
+internal sealed partial class OllamaStandIn(WebApplication app) : IAsyncDisposable
 {
-    private readonly WebApplication app;
+    private readonly WebApplication app = app;
     // Model name (always with a tag) → its size in bytes.
     private readonly ConcurrentDictionary<string, long> models = new();
-
-    private OllamaStandIn(WebApplication app)
-    {
-        this.app = app;
-    }
 
     [GeneratedRegex(@"^([a-z0-9][a-z0-9._-]*/)?[a-z0-9][a-z0-9._-]*(:[A-Za-z0-9][A-Za-z0-9._-]*)?\z")]
     private static partial Regex NamePattern();
@@ -89,9 +84,9 @@ internal sealed partial class OllamaStandIn : IAsyncDisposable
         await Line(new { status = "success" });
     }
 
-    private async Task<IResult> ChatAsync(HttpContext context)
+    private async Task<IResult> ChatAsync(HttpRequest request)
     {
-        using var body = await JsonDocument.ParseAsync(context.Request.Body);
+        using var body = await JsonDocument.ParseAsync(request.Body);
         var model = Tagged(Text(body.RootElement, "model"));
         if (!models.ContainsKey(model))
             return Json(new { error = $"model \"{model}\" not found, try pulling it first" }, 404);
@@ -110,7 +105,7 @@ internal sealed partial class OllamaStandIn : IAsyncDisposable
             .ToArray();
         var chosen = actions.FirstOrDefault(action =>
             Regex.IsMatch(user, $@"\b{Regex.Escape(action.Id)}\b", RegexOptions.IgnoreCase) ||
-            user.Contains(action.Title, StringComparison.CurrentCultureIgnoreCase));
+            user.Contains(action.Title, StringComparison.OrdinalIgnoreCase));
         var content = JsonSerializer.Serialize(chosen.Id is null
             ? new { reply = $"\"{user}\" için listedeki {actions.Length} işlemden hiçbiri uymuyor.", command = "" }
             : new { reply = $"{chosen.Title} işlemini öneriyorum.", command = chosen.Id });
