@@ -58,9 +58,8 @@ internal static partial class AgentProviders
                 foreach (var model in models.EnumerateArray())
                     if (GetString(model, "name") is { Length: > 0 } name)
                         installed[name] = Child(model, "size") is { ValueKind: JsonValueKind.Number } size && size.TryGetInt64(out var bytes) ? bytes : -1;
-            // Models that setup would refuse are left out, so the phone never offers them.
             var extra = installed
-                .Where(pair => Catalog.All(option => option.Id != pair.Key) && ValidLocalModel(pair.Key))
+                .Where(pair => Catalog.All(option => option.Id != pair.Key))
                 .Select(pair => new ModelOption(pair.Key, pair.Key, pair.Value >= 0 ? NativeDesktop.Bytes(pair.Value) : "", true, false));
             return (true, [.. Catalog.Select(option => option with { Installed = installed.ContainsKey(option.Id) }), .. extra]);
         }
@@ -125,12 +124,11 @@ internal static partial class AgentProviders
         }
         using (process)
         {
-            var deadline = Environment.TickCount64 + 60_000;
             while (!await AnswersAsync(cancellation))
             {
-                // A server that quit (for example another one took the port) or never came up
-                // would otherwise be polled until the job's own deadline.
-                if (process is null || process.HasExited || Environment.TickCount64 > deadline)
+                // A server that quit (for example another one took the port) would otherwise be
+                // polled until the job's own deadline.
+                if (process is null || process.HasExited)
                     throw new LinkError("Ollama başlatıldı ama yanıt vermedi.", 503);
                 await Task.Delay(TimeSpan.FromMilliseconds(700), cancellation);
             }

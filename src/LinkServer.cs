@@ -38,7 +38,15 @@ internal sealed class LinkServer(HostState state, DesktopCommands desktop, Agent
             var web = builder.Build();
             Map(web, network);
             // A failed bind throws here, before Network is set, and MainWindow falls back to loopback.
-            await web.StartAsync();
+            try
+            {
+                await web.StartAsync();
+            }
+            catch
+            {
+                await web.DisposeAsync();
+                throw;
+            }
             app = web;
             if (network.Id != LinkNetwork.Loopback.Id && !network.Tailnet)
             {

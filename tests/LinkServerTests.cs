@@ -62,4 +62,16 @@ public class LinkServerTests
         test.State.SetPaused(true);
         Assert.Equal((HttpStatusCode)423, (await client.GetAsync("/events")).StatusCode);
     }
+
+    [Fact]
+    public async Task ABusyPortThrowsAndLeavesTheServerStopped()
+    {
+        using var test = new TestState();
+        await using var first = new LinkServer(test.State, null!, null!);
+        await first.StartAsync(LinkNetwork.Loopback);
+        await using var second = new LinkServer(test.State, null!, null!);
+        await Assert.ThrowsAsync<IOException>(() => second.StartAsync(LinkNetwork.Loopback));
+        Assert.Null(second.Network);
+        Assert.Equal(LinkNetwork.Loopback, first.Network);
+    }
 }
