@@ -92,6 +92,8 @@ public partial class MainWindow : Window
     {
         if (exiting) return;
         Show();
+        // The lists are skipped while the window is hidden, so they are rebuilt once it shows.
+        RefreshState();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         Activate();
     }
@@ -405,8 +407,8 @@ public partial class MainWindow : Window
             ? "Ollama standart kurulumdan veya kullanıcı PATH kaydından bulunur."
             : "Program · " + current.Runtime.Executable + "\nModeller · " + (current.Runtime.ModelsDirectory ?? "Ollama'nın mevcut klasörü");
 
-        // Only the visible page's lists are rebuilt. SelectPage calls RefreshState, so switching
-        // pages renders the new one.
+        // Only the visible page's lists are rebuilt. SelectPage and ShowHost call RefreshState, so
+        // switching pages or reopening the window renders the page.
         if (ConnectPage.IsVisible)
         {
             PhoneList.Children.Clear();
