@@ -155,7 +155,7 @@ internal sealed class HostState : IDisposable
             RequireNotPaused();
             invite = new Invite(SHA256.HashData(Encoding.UTF8.GetBytes(secret)), expires);
         }
-        var payload = new { v = 1, host = address.ToString(), port = 48172, pin = Pin, secret, name = Environment.MachineName };
+        var payload = new { v = 1, host = address.ToString(), port = LinkServer.Port, pin = Pin, secret, name = Environment.MachineName };
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(payload, Json);
         return ("KL1:" + Encode(bytes), expires);
     }

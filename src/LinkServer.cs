@@ -15,7 +15,7 @@ namespace MiviVel;
 internal sealed class LinkServer(HostState state, DesktopCommands desktop, AgentService agents) : IAsyncDisposable
 {
     public const string Version = "1.0.0";
-    private const int Port = 48172;
+    public const int Port = 48172;
     private readonly SemaphoreSlim gate = new(1, 1);
     private WebApplication? app;
     private LocalDiscovery? discovery;

@@ -65,7 +65,7 @@ internal sealed class LocalDiscovery : IAsyncDisposable {
                 if (recent.Count > 128) recent.Clear();
                 recent[remote.Address] = now;
                 if (!network.IsCurrent()) continue;
-                byte[] answer = JsonSerializer.SerializeToUtf8Bytes(new { v = 1, nonce, pin, port = 48172, host = network.Address.ToString() }, HostState.Json);
+                byte[] answer = JsonSerializer.SerializeToUtf8Bytes(new { v = 1, nonce, pin, port = LinkServer.Port, host = network.Address.ToString() }, HostState.Json);
                 try {
                     await socket.SendToAsync(answer, SocketFlags.None, remote, cancellation);
                 } catch (SocketException) when (!cancellation.IsCancellationRequested) { }

@@ -211,7 +211,7 @@ public partial class MainWindow : Window
             Firewall.IsEnabled = network.Id != LinkNetwork.Loopback.Id;
             InviteButton.IsEnabled = true;
             // The port is fixed at 48172. The failure text and ServerAddress use the same number.
-            Footer.Text = $"{Environment.MachineName}  ·  {network.Address}:{48172}  ·  Sabitlenmiş TLS";
+            Footer.Text = $"{Environment.MachineName}  ·  {network.Address}:{LinkServer.Port}  ·  Sabitlenmiş TLS";
             // A first invite is shown automatically only on a reachable network when no phone is
             // paired yet.
             if (network.Id != LinkNetwork.Loopback.Id && state.Snapshot.Phones.Length == 0)
@@ -464,7 +464,7 @@ public partial class MainWindow : Window
         ServerAddress.Text = server is null ? "Sunucu başlatılamadı."
             : server.Id == LinkNetwork.Loopback.Id
                 ? (waitingForNetwork ? "Kablosuz ağ bekleniyor. PC ve telefonu aynı ağa bağla." : "PC içi test sunucusu · 127.0.0.1:48172")
-                : $"{server.Label} · {server.Address}:{48172} · Uygulama açıkken erişilebilir";
+                : $"{server.Label} · {server.Address}:{LinkServer.Port} · Uygulama açıkken erişilebilir";
         InviteButton.IsEnabled = !current.Paused && server is not null && !networkUpdating;
         var pauseText = current.Paused ? "Telefon erişimini yeniden aç" : "Telefon erişimini duraklat";
         PauseAccess.Content = pauseText;

@@ -199,14 +199,14 @@ internal sealed record LinkNetwork(
         if (!remove)
         {
             builder.Append("New-NetFirewallRule -Name ").Append(Quote(ruleName)).Append(" -DisplayName 'MiviVel' -Direction Inbound -Action Allow ")
-                .Append("-Program ").Append(Quote(application)).Append(" -Protocol TCP -LocalPort ").Append(48172).Append(" -LocalAddress ").Append(Quote(network.Address.ToString()))
+                .Append("-Program ").Append(Quote(application)).Append(" -Protocol TCP -LocalPort ").Append(LinkServer.Port).Append(" -LocalAddress ").Append(Quote(network.Address.ToString()))
                 .Append(" -RemoteAddress ").Append(Quote(network.Cidr)).Append(" -Profile Any | Out-Null");
             // The UDP discovery rule is added only for non-tailnet networks. It is scoped by
             // interface alias, which is the adapter name for private networks.
             if (!network.Tailnet)
             {
                 builder.Append("; New-NetFirewallRule -Name ").Append(Quote(discoveryRule)).Append(" -DisplayName 'MiviVel cihaz bulma' -Direction Inbound -Action Allow ")
-                    .Append("-Program ").Append(Quote(application)).Append(" -Protocol UDP -LocalPort ").Append(48173).Append(" -InterfaceAlias ").Append(Quote(network.Label))
+                    .Append("-Program ").Append(Quote(application)).Append(" -Protocol UDP -LocalPort ").Append(LocalDiscovery.Port).Append(" -InterfaceAlias ").Append(Quote(network.Label))
                     .Append(" -RemoteAddress ").Append(Quote(network.Cidr)).Append(" -Profile Any | Out-Null");
             }
         }
