@@ -293,7 +293,7 @@ internal sealed class HostState : IDisposable
         if (saved.Access is null || string.IsNullOrWhiteSpace(saved.Network) || saved.Cursor < 0 ||
             saved.Phones is null || saved.Phones.Length > 8 ||
             saved.Events is null || saved.Events.Length > EventCapacity ||
-            saved.Phones.Any(phone => phone is null || !Lower(phone.Id, 32) || !Lower(phone.TokenHash, 64) ||
+            saved.Phones.Any(phone => phone is null || !IsHex(phone.Id, 32) || !IsHex(phone.TokenHash, 64) ||
                 phone.Name is null || phone.Name.Length > 48 || phone.After < 0 || phone.After > saved.Cursor) ||
             saved.Phones.Select(phone => phone.Id).Distinct().Count() != saved.Phones.Length ||
             saved.Events.Any(item => item is null || item.Id <= 0 || item.Id > saved.Cursor ||
@@ -303,7 +303,7 @@ internal sealed class HostState : IDisposable
             throw new IOException("Kayıtlı ayarlar geçersiz. state.json dosyasını yedekten geri yükleyin; mevcut eşleşmeler korunuyor.");
     }
 
-    internal static bool Lower(string? value, int length) =>
+    internal static bool IsHex(string? value, int length) =>
         value?.Length == length && value.All(char.IsAsciiHexDigit);
 
     private static X509Certificate2 LoadCertificate(string directory)

@@ -619,9 +619,9 @@ public partial class MainWindow : Window
             lowBattery = lowPower;
             var drive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory)!);
             // 3 GiB is 3,221,225,472 bytes.
-            var freeSpace = drive.AvailableFreeSpace < 3L * 1024 * 1024 * 1024; // 3 GiB
-            if (freeSpace && !lowDisk) state.AddEvent("system", "PC disk alanı düşük", "Sistem diskinde " + NativeDesktop.Bytes(drive.AvailableFreeSpace) + " boş alan var.");
-            lowDisk = freeSpace;
+            var lowSpace = drive.AvailableFreeSpace < 3L * 1024 * 1024 * 1024; // 3 GiB
+            if (lowSpace && !lowDisk) state.AddEvent("system", "PC disk alanı düşük", "Sistem diskinde " + NativeDesktop.Bytes(drive.AvailableFreeSpace) + " boş alan var.");
+            lowDisk = lowSpace;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
