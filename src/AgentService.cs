@@ -401,7 +401,7 @@ internal sealed class AgentService(HostState state, DesktopCommands desktop, Sys
         }
     }
 
-    public void SetRuntime(LocalRuntime runtime)
+    public void SetRuntime(LocalRuntime? runtime)
     {
         lock (this.gate)
         {

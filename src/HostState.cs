@@ -79,8 +79,8 @@ internal sealed class HostState : IDisposable
         InvalidateInvite();
     }
     public void SetAccess(Access access) => Update(current => current with { Access = access });
-    public void SetAgent(AgentProfile agent) => Update(current => current with { Agent = agent });
-    public void SetRuntime(LocalRuntime runtime) => Update(current => current with { Runtime = runtime });
+    public void SetAgent(AgentProfile? agent) => Update(current => current with { Agent = agent });
+    public void SetRuntime(LocalRuntime? runtime) => Update(current => current with { Runtime = runtime });
     public void SetAgent(Phone phone, AgentProfile agent)
     {
         lock (gate) { RequireCurrent(phone, Scope.Agent); Save(state with { Agent = agent }); }

@@ -9,4 +9,4 @@ internal sealed record LinkEvent(
     string Title,
     string? Text,
     System.DateTimeOffset At,
-    string PhoneId);
+    string? PhoneId);

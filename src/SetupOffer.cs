@@ -8,5 +8,5 @@ internal sealed record SetupOffer(
     string Kind,
     string Name,
     string Model,
-    string Endpoint,
+    string? Endpoint,
     bool HasInstructions);
